@@ -223,9 +223,8 @@ public enum BoxPlacement { TopLeft, TopRight, BottomLeft, BottomRight, Center }
 
 public class ImageTypeOptions
 {
-    public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource sourceType) { Path = path; SourceType = sourceType; }
+    public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource sourceType) => Path = path;
     public string Path { get; }
-    public ImageTypeSource SourceType { get; }
 }
 
 public class ImageType : ElementType
@@ -241,9 +240,8 @@ public class ImageType : ElementType
 
 public class ImagePlacementOptions
 {
-    public ImagePlacementOptions(XYZ location, BoxPlacement placementPoint) { Location = location; PlacementPoint = placementPoint; }
+    public ImagePlacementOptions(XYZ location, BoxPlacement placementPoint) => Location = location;
     public XYZ Location { get; }
-    public BoxPlacement PlacementPoint { get; }
 }
 
 public class ImageInstance : Element

@@ -93,7 +93,7 @@ namespace Autodesk.Revit.UI
         public UIDocument OpenAndActivateDocument(string fileName) => ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(fileName));
 
         public DockablePane GetDockablePane(DockablePaneId id) =>
-            _panes.TryGetValue(id.Guid, out var pane) ? pane : _panes[id.Guid] = new DockablePane(id);
+            _panes.TryGetValue(id.Guid, out var pane) ? pane : _panes[id.Guid] = new DockablePane();
     }
 
     public class DockablePaneId
@@ -105,8 +105,7 @@ namespace Autodesk.Revit.UI
     public class DockablePane
     {
         private bool _shown;
-        internal DockablePane(DockablePaneId id) => Id = id;
-        public DockablePaneId Id { get; }
+        internal DockablePane() { }
         public void Show() => _shown = true;
         public bool IsShown() => _shown;
     }
@@ -137,47 +136,35 @@ namespace Autodesk.Revit.UI
             provider.SetupDockablePane(new DockablePaneProviderData());
 
         public void CreateRibbonTab(string tabName) { }
-        public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => new(panelName);
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => new();
     }
 
     public class RibbonItemData
     {
-        protected RibbonItemData(string name) => Name = name;
-        public string Name { get; }
         public string? ToolTip { get; set; }
         public string? LongDescription { get; set; }
     }
 
     public class ButtonData : RibbonItemData
     {
-        protected ButtonData(string name, string text) : base(name) => Text = text;
-        public string Text { get; set; }
         public ImageSource? LargeImage { get; set; }
         public ImageSource? Image { get; set; }
     }
 
     public class PushButtonData : ButtonData
     {
-        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
-        {
-            AssemblyName = assemblyName;
-            ClassName = className;
-        }
-
-        public string AssemblyName { get; set; }
-        public string ClassName { get; set; }
+        /// <summary>Revit crea la clase className de assemblyName al pulsar el botón.</summary>
+        public PushButtonData(string name, string text, string assemblyName, string className) { }
     }
 
     public class RibbonItem
     {
-        internal RibbonItem(RibbonItemData data) => Name = data.Name;
-        public string Name { get; }
+        internal RibbonItem() { }
     }
 
     public class RibbonPanel
     {
-        internal RibbonPanel(string name) => Name = name;
-        public string Name { get; }
-        public RibbonItem AddItem(RibbonItemData itemData) => new(itemData);
+        internal RibbonPanel() { }
+        public RibbonItem AddItem(RibbonItemData itemData) => new();
     }
 }
