@@ -340,10 +340,11 @@ namespace BelleVel.UI
                     if (string.IsNullOrEmpty(args.Uri)) return;
 
                     // Permitir navegación interna segura al portal web de BIMkitz y bibliotecas autorizadas
-                    if (args.Uri.StartsWith("http://addinpanel.example", StringComparison.OrdinalIgnoreCase) ||
-                        args.Uri.StartsWith("https://backend-project.example", StringComparison.OrdinalIgnoreCase) ||
-                        args.Uri.IndexOf(".r2.dev", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                        args.Uri.IndexOf(".r2.cloudflarestorage.com", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (Uri.TryCreate(args.Uri, UriKind.Absolute, out var navUri) &&
+                        ((navUri.Scheme == Uri.UriSchemeHttp && navUri.Host.Equals("addinpanel.example", StringComparison.OrdinalIgnoreCase)) ||
+                        (navUri.Scheme == Uri.UriSchemeHttps && navUri.Host.Equals("backend-project.example", StringComparison.OrdinalIgnoreCase)) ||
+                        navUri.Host.EndsWith(".r2.dev", StringComparison.OrdinalIgnoreCase) ||
+                        navUri.Host.EndsWith(".r2.cloudflarestorage.com", StringComparison.OrdinalIgnoreCase)))
                     {
                         return;
                     }
@@ -445,10 +446,11 @@ namespace BelleVel.UI
                         {
                             response.EnsureSuccessStatusCode();
                             using (var stream = await response.Content.ReadAsStreamAsync())
-                            using (var fileStream = new FileStream(rfaPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
+                            using (var fileStream = new FileStream(rfaPath + ".part", FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
                             {
                                 await stream.CopyToAsync(fileStream);
                             }
+                            File.Move(rfaPath + ".part", rfaPath, true);
                         }
                     }
 

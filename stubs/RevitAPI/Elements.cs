@@ -221,20 +221,30 @@ public class TextNote : TextElement
 public enum ImageTypeSource { Import, Link }
 public enum BoxPlacement { TopLeft, TopRight, BottomLeft, BottomRight, Center }
 
+public enum ImageTypeStatus { Unknown, Loaded, FailedToLoad, Unloaded, Imported, Generated }
+
 public class ImageTypeOptions
 {
-    public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource sourceType) => Path = path;
+    public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource sourceType) => (Path, SourceType) = (path, sourceType);
     public string Path { get; }
+    public ImageTypeSource SourceType { get; }
 }
 
+/// <summary>Una imagen importada guarda sus bytes en el documento; una enlazada, solo la ruta.</summary>
 public class ImageType : ElementType
 {
     [JsonInclude] public string Path { get; internal set; } = "";
+    [JsonInclude] internal byte[]? Data { get; set; }
+    public ImageTypeStatus Status => Data != null ? ImageTypeStatus.Imported : File.Exists(Path) ? ImageTypeStatus.Loaded : ImageTypeStatus.FailedToLoad;
 
     public static ImageType Create(Document document, ImageTypeOptions options)
     {
         if (!File.Exists(options.Path)) throw new FileNotFoundException("No se encontró la imagen.", options.Path);
-        return document.Add(new ImageType { Name = System.IO.Path.GetFileName(options.Path), Path = options.Path });
+        return document.Add(new ImageType
+        {
+            Name = System.IO.Path.GetFileName(options.Path), Path = options.Path,
+            Data = options.SourceType == ImageTypeSource.Import ? File.ReadAllBytes(options.Path) : null
+        });
     }
 }
 

@@ -42,6 +42,8 @@ namespace Autodesk.Revit.DB.Visual
             _ => throw new ArgumentException($"Esquema desconocido: {schemaId}")
         };
 
+        public void RemoveConnectedAsset() => Connected = null;
+
         internal AssetProperty Copy()
         {
             var copy = (AssetProperty)MemberwiseClone();

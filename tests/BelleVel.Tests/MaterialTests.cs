@@ -54,6 +54,21 @@ public class MaterialTests
     }
 
     [Fact]
+    public void MapOfAnotherSchemaIsReplaced()
+    {
+        using var s = new RevitSession();
+        var baseAsset = s.App.GetAssets(AssetType.Appearance)[0];
+        baseAsset.FindByName(Generic.GenericBumpMap)!.AddConnectedAsset("UnifiedBitmapSchema");
+        using (var t = new Transaction(s.Project, "base")) { t.Start(); AppearanceAssetElement.Create(s.Project, "Yeso", baseAsset); t.Commit(); }
+
+        var handler = new CreateMaterialHandler { MaterialName = "Yeso", NormalPath = s.Write("normal_dx_1k.jpg", "n") };
+        handler.Execute(s.UI);
+
+        var bump = Map(Assert.Single(s.All<AppearanceAssetElement>(s.Project)).GetRenderingAsset(), Generic.GenericBumpMap);
+        Assert.Equal(handler.NormalPath, PathOf(bump, BumpMap.BumpmapBitmap));
+    }
+
+    [Fact]
     public void NoProjectReportsFailure()
     {
         using var s = new RevitSession(openProject: false);

@@ -75,6 +75,7 @@ public class TitleBlockTests
 
         var image = Assert.Single(s.All<ImageInstance>(fam));
         Assert.Equal(40 * Mm, image.Width, 9);
+        Assert.Equal(ImageTypeStatus.Imported, ((ImageType)fam.GetElement(image.GetTypeId())!).Status);
 
         var title = Assert.Single(s.All<TextNote>(fam), t => t.Text == "PROYECTO");
         Near(P(20, 270 - 3.5 * 1.35), title.Coord);

@@ -69,12 +69,13 @@ public class CreateMaterialHandler : IExternalEventHandler
 
     /// <summary>
     /// Conecta a la propiedad un mapa de bits del esquema dado con la ruta de la
-    /// textura. Devuelve el mapa, o null si la textura no está.
+    /// textura (reemplaza un mapa de otro esquema). Devuelve el mapa, o null si la textura no está.
     /// </summary>
     private static Asset? SetMap(Asset asset, string property, string schema, string pathProperty, string? path)
     {
         if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
         var prop = asset.FindByName(property)!;
+        if (prop.NumberOfConnectedProperties > 0 && prop.GetSingleConnectedAsset()!.FindByName(pathProperty) == null) prop.RemoveConnectedAsset();
         if (prop.NumberOfConnectedProperties == 0) prop.AddConnectedAsset(schema);
         var map = prop.GetSingleConnectedAsset()!;
         ((AssetPropertyString)map.FindByName(pathProperty)!).Value = path;

@@ -173,14 +173,14 @@ public class CreateTitleBlockHandler : IExternalEventHandler
                     }
                 }
 
-                // Logo: imagen enlazada
+                // Logo: imagen importada (queda dentro de la familia)
                 if (!string.IsNullOrEmpty(LogoPath) && File.Exists(LogoPath) && s.TryGetProperty("logo", out var logo) && logo.ValueKind == JsonValueKind.Object)
                 {
                     try
                     {
                         var lx = logo.GetProperty("x").GetDouble(); var ly = logo.GetProperty("y").GetDouble();
                         var lw = logo.GetProperty("w").GetDouble(); var lh = logo.GetProperty("h").GetDouble();
-                        var itype = ImageType.Create(famDoc, new ImageTypeOptions(LogoPath, false, ImageTypeSource.Link));
+                        var itype = ImageType.Create(famDoc, new ImageTypeOptions(LogoPath, false, ImageTypeSource.Import));
                         Pt(lx + lw / 2, ly + lh / 2, out var center);
                         var img = ImageInstance.Create(famDoc, view, itype.Id, new ImagePlacementOptions(center, BoxPlacement.Center));
                         img.Width = lw * MmToFt;
