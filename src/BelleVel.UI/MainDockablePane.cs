@@ -22,7 +22,7 @@ namespace BelleVel.UI
     {
         private WebView2 webView;
 
-        // Official Revit 2025 External Events
+        // Revit External Events
         private ExternalEvent _insertFamilyEvent;
         private BelleVel.Commands.InsertFamilyHandler _insertFamilyHandler;
 
@@ -55,12 +55,10 @@ namespace BelleVel.UI
                 ResponseDrainTimeout = TimeSpan.FromSeconds(10)
             };
 
-            var client = new HttpClient(handler)
+            return new HttpClient(handler)
             {
                 Timeout = TimeSpan.FromMinutes(5)
             };
-
-            return client;
         }
 
         private bool _isWebViewInitialized = false;
@@ -175,7 +173,7 @@ namespace BelleVel.UI
 
             this.Content = grid;
 
-            // Initialize Official Revit 2025 Handlers & External Events
+            // Initialize Handlers & External Events
             _insertFamilyHandler = new BelleVel.Commands.InsertFamilyHandler();
             _insertFamilyEvent = ExternalEvent.Create(_insertFamilyHandler);
 
@@ -273,7 +271,7 @@ namespace BelleVel.UI
                 // Verificar componente WebView2 Evergreen Runtime antes de inicializar
                 try
                 {
-                    string version = Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString();
+                    string version = CoreWebView2Environment.GetAvailableBrowserVersionString();
                     if (string.IsNullOrWhiteSpace(version))
                     {
                         MessageBox.Show(
@@ -454,7 +452,7 @@ namespace BelleVel.UI
                         }
                     }
 
-                    // Trigger Official Revit 2025 ExternalEvent
+                    // Trigger ExternalEvent
                     _insertFamilyHandler.FamilyFilePath = rfaPath;
                     _insertFamilyEvent.Raise();
 
@@ -687,7 +685,7 @@ namespace BelleVel.UI
                 }
                 else if (command == "LoadHatchPattern")
                 {
-                    // Cargar patrón de trama de forma nativa en Autodesk Revit (External Event en API 25)
+                    // Cargar patrón de trama de forma nativa en Autodesk Revit (External Event)
                     string patName = root.GetProperty("name").GetString();
                     string downloadUrl = root.GetProperty("url").GetString();
                     string patternType = root.TryGetProperty("tipo", out var tipoEl) ? tipoEl.GetString() : "MODEL";
@@ -830,10 +828,10 @@ namespace BelleVel.UI
             {
                 // Find an available free port dynamically
                 int port = 0;
-                using (var tempListener = new TcpListener(System.Net.IPAddress.Loopback, 0))
+                using (var tempListener = new TcpListener(IPAddress.Loopback, 0))
                 {
                     tempListener.Start();
-                    port = ((System.Net.IPEndPoint)tempListener.LocalEndpoint).Port;
+                    port = ((IPEndPoint)tempListener.LocalEndpoint).Port;
                     tempListener.Stop();
                 }
 
@@ -879,11 +877,11 @@ namespace BelleVel.UI
                             res.AddHeader("Access-Control-Allow-Origin", "https://assetportal.example");
                             res.AddHeader("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
                             res.AddHeader("Access-Control-Allow-Headers", "Content-Type");
-                            res.AddHeader("Access-Control-Allow-Private-Network", "true"); // Chromium PNA Precisa!
+                            res.AddHeader("Access-Control-Allow-Private-Network", "true");
 
                             if (req.HttpMethod == "OPTIONS")
                             {
-                                res.StatusCode = 204;
+                                res.StatusCode = (int)HttpStatusCode.NoContent;
                                 res.Close();
                                 continue;
                             }
@@ -893,13 +891,13 @@ namespace BelleVel.UI
                             string referer = req.Headers["Referer"];
                             if (!string.IsNullOrEmpty(origin) && !origin.Equals("https://assetportal.example", StringComparison.OrdinalIgnoreCase))
                             {
-                                res.StatusCode = 403;
+                                res.StatusCode = (int)HttpStatusCode.Forbidden;
                                 res.Close();
                                 continue;
                             }
                             if (!string.IsNullOrEmpty(referer) && !referer.StartsWith("https://assetportal.example/", StringComparison.OrdinalIgnoreCase))
                             {
-                                res.StatusCode = 403;
+                                res.StatusCode = (int)HttpStatusCode.Forbidden;
                                 res.Close();
                                 continue;
                             }
@@ -954,7 +952,7 @@ namespace BelleVel.UI
                                     byte[] buffer = Encoding.UTF8.GetBytes(successHtml);
                                     res.ContentType = "text/html; charset=utf-8";
                                     res.ContentLength64 = buffer.Length;
-                                    res.StatusCode = 200;
+                                    res.StatusCode = (int)HttpStatusCode.OK;
                                     await res.OutputStream.WriteAsync(buffer, 0, buffer.Length);
                                     res.Close();
 
@@ -974,7 +972,7 @@ namespace BelleVel.UI
                             }
 
                             // Default fallback for invalid requests
-                            res.StatusCode = 400;
+                            res.StatusCode = (int)HttpStatusCode.BadRequest;
                             res.Close();
                         }
                     }
