@@ -122,13 +122,13 @@ public class CreateTitleBlockHandler : IExternalEventHandler
                 bool edgeAligned = false;
                 if (edgeLines.Count == 4)
                 {
-                    Pt(0, H, out var eiz); Pt(W, H, out var ede); Pt(W, 0, out var edd); Pt(0, 0, out var edz);
-                    var ec = new[] { eiz, ede, edd, edz };
+                    Pt(0, H, out var bottomLeft); Pt(W, H, out var bottomRight); Pt(W, 0, out var topRight); Pt(0, 0, out var topLeft);
+                    var corners = new[] { bottomLeft, bottomRight, topRight, topLeft };
                     try
                     {
                         for (int i = 0; i < 4; i++)
                         {
-                            edgeLines[i].SetGeometryCurve(Line.CreateBound(ec[i], ec[(i + 1) % 4]), true);
+                            edgeLines[i].SetGeometryCurve(Line.CreateBound(corners[i], corners[(i + 1) % 4]), true);
                             if (lineStyles.TryGetValue("edge", out var eg)) edgeLines[i].LineStyle = eg;
                         }
                         edgeAligned = true;
@@ -319,7 +319,7 @@ public class CreateTitleBlockHandler : IExternalEventHandler
 
     private static string? FindTitleBlockTemplate(Autodesk.Revit.ApplicationServices.Application app)
     {
-        var roots = new System.Collections.Generic.List<string>();
+        var roots = new List<string>();
         try { if (!string.IsNullOrEmpty(app.FamilyTemplatePath)) roots.Add(app.FamilyTemplatePath); } catch { }
         var revitRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Autodesk", "RVT " + app.VersionNumber, "Family Templates");
         roots.Add(Path.Combine(revitRoot, "Spanish"));
@@ -357,7 +357,7 @@ public class CreateTitleBlockHandler : IExternalEventHandler
         try
         {
             // 1) uno que ya tenga patrón sólido
-            foreach (FilledRegionType rt in new FilteredElementCollector(doc).OfClass(typeof(FilledRegionType)).Cast<FilledRegionType>())
+            foreach (FilledRegionType rt in new FilteredElementCollector(doc).OfClass(typeof(FilledRegionType)))
             {
                 var pat = doc.GetElement(rt.ForegroundPatternId) as FillPatternElement;
                 if (pat != null && pat.GetFillPattern().IsSolidFill) return rt.Id;
@@ -384,7 +384,7 @@ public class CreateTitleBlockHandler : IExternalEventHandler
     private static Dictionary<string, ElementId> ReadSeedLabels(Document seed)
     {
         var map = new Dictionary<string, ElementId>();
-        foreach (TextElement te in new FilteredElementCollector(seed).OfClass(typeof(TextElement)).Cast<TextElement>().Where(e => e is not TextNote).ToList())
+        foreach (TextElement te in new FilteredElementCollector(seed).OfClass(typeof(TextElement)).Where(e => e is not TextNote))
         {
             int idx = (int)Math.Round(te.Coord.X / MmToFt / 20);
             if (idx >= 0 && idx < SeedParamOrder.Length && !map.ContainsKey(SeedParamOrder[idx])) map[SeedParamOrder[idx]] = te.Id;
@@ -403,9 +403,8 @@ public class CreateTitleBlockHandler : IExternalEventHandler
         {
             TextElement src = (TextElement)seed.GetElement(labelId);
             var srcView = seed.GetElement(src.OwnerViewId) as View;
-            var opts = new CopyPasteOptions();
-            var newIds = ElementTransformUtils.CopyElements(srcView!, new List<ElementId> { labelId }, view, Transform.Identity, opts);
-            ElementId newId = newIds.FirstOrDefault()!;
+            var newIds = ElementTransformUtils.CopyElements(srcView!, new List<ElementId> { labelId }, view, Transform.Identity, new CopyPasteOptions());
+            var newId = newIds.FirstOrDefault();
             if (newId == null) return null;
             var n = (TextElement)target.GetElement(newId);
             try { n.HorizontalAlignment = ha; } catch { }
@@ -417,8 +416,7 @@ public class CreateTitleBlockHandler : IExternalEventHandler
             if (!typeCache.TryGetValue(key, out var typeId))
             {
                 var baseType = target.GetElement(n.GetTypeId()) as ElementType;
-                var tType = new FilteredElementCollector(target).WhereElementIsElementType().FirstOrDefault(e => e.Name == key && e.GetType() == baseType!.GetType()) ?? baseType!.Duplicate(key);
-                var t = (ElementType)tType;
+                var t = new FilteredElementCollector(target).WhereElementIsElementType().FirstOrDefault(e => e.Name == key && e.GetType() == baseType!.GetType()) as ElementType ?? baseType!.Duplicate(key);
                 t.get_Parameter(BuiltInParameter.TEXT_SIZE)?.Set(tx.Size * MmToFt);
                 t.get_Parameter(BuiltInParameter.TEXT_FONT)?.Set(font);
                 t.get_Parameter(BuiltInParameter.TEXT_STYLE_BOLD)?.Set(tx.Bold ? 1 : 0);
